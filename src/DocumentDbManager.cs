@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalanche.Common;
 using Microsoft.Azure.Management.ResourceManager.Fluent;
+using Microsoft.Azure.Management.ResourceManager.Fluent.Authentication;
 using Microsoft.Rest;
 
 namespace Avalanche.SecretsManager.Core
@@ -76,7 +77,7 @@ namespace Avalanche.SecretsManager.Core
         {
             // Fixed to the global cloud; accounts in other clouds would not resolve.
             var builder = Microsoft.Azure.Management.ResourceManager.Fluent.Core.RestClient.Configure().WithEnvironment(AzureEnvironment.AzureGlobalCloud);
-            var client = builder.WithCredentials(new TokenCredentials(authToken)).Build();
+            var client = builder.WithCredentials(new AzureCredentials(new TokenCredentials(authToken), null, null, AzureEnvironment.AzureGlobalCloud)).Build();
             var manager = new CosmosDBManager(client, _tags[TagKeys.subscriptionId]);
 
             return manager;

@@ -63,7 +63,7 @@ namespace Avalanche.SecretsManager.Core
             // Here the namespace comes from the namespace tag, while the hub name comes from
             // resourceName, so both tags must be present.
             var rules = await eventHubManagementClient.EventHubs.RegenerateKeysAsync(_tags[TagKeys.resourceGroup], _tags[TagKeys.namespaceKey].Split('/')[0],
-                _tags[TagKeys.resourceName].Split('/')[1], _tags[TagKeys.authorizationRule], parameters, _cancellationToken);
+                _tags[TagKeys.resourceName].Split('/')[1], _tags[TagKeys.authorizationRule], parameters.KeyType, parameters.Key, _cancellationToken);
             return "Primary".EqualsIgnoreCase(_tags[TagKeys.secondaryKey]) ? rules.PrimaryConnectionString : rules.SecondaryConnectionString;
         }
 

@@ -1,0 +1,8 @@
+namespace Avalanche.SecretsManager.Core
+{
+    public enum AccessKeyType
+    {
+        Primary,
+        Secondary
+    }
+}
