@@ -42,7 +42,7 @@ namespace Avalanche.SecretsManager.Core
             return secret.Value == secretValue;
         }
 
-        private IResourceManager CreateResourceManager()
+        internal IResourceManager CreateResourceManager()
         {
             var resourceType = _tags[TagKeys.resourceType];
             switch (resourceType.ToLowerInvariant())
