@@ -4,9 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Azure.Management.Redis.Fluent;
 using Microsoft.Azure.Management.Redis.Fluent.Models;
-using Microsoft.Azure.Management.ResourceManager.Fluent;
-using Microsoft.Azure.Management.ResourceManager.Fluent.Authentication;
-using Microsoft.Azure.Management.ResourceManager.Fluent.Core;
 using Microsoft.Rest;
 using InnerClient = Microsoft.Azure.Management.Redis.Fluent.RedisManagementClient;
 
@@ -23,7 +20,7 @@ namespace Microsoft.Azure.Management.Redis
 
         public RedisManagementClient(ServiceClientCredentials credentials)
         {
-            _inner = new InnerClient(RestClient.Configure().WithEnvironment(AzureEnvironment.AzureGlobalCloud).WithCredentials(new AzureCredentials(credentials, credentials, null, AzureEnvironment.AzureGlobalCloud)).Build());
+            _inner = new InnerClient(GlobalCloud.CreateRestClient(credentials));
             Redis = new RedisOperations(_inner.Redis);
         }
 

@@ -2,9 +2,6 @@
 // ServiceBusManager calls, handing on to the served inner client of Microsoft.Azure.Management.ServiceBus.Fluent.
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Azure.Management.ResourceManager.Fluent;
-using Microsoft.Azure.Management.ResourceManager.Fluent.Authentication;
-using Microsoft.Azure.Management.ResourceManager.Fluent.Core;
 using Microsoft.Azure.Management.ServiceBus.Fluent;
 using Microsoft.Azure.Management.ServiceBus.Fluent.Models;
 using Microsoft.Azure.Management.ServiceBus.Models;
@@ -19,7 +16,7 @@ namespace Microsoft.Azure.Management.ServiceBus
 
         public ServiceBusManagementClient(ServiceClientCredentials credentials)
         {
-            _inner = new InnerClient(RestClient.Configure().WithEnvironment(AzureEnvironment.AzureGlobalCloud).WithCredentials(new AzureCredentials(credentials, credentials, null, AzureEnvironment.AzureGlobalCloud)).Build());
+            _inner = new InnerClient(GlobalCloud.CreateRestClient(credentials));
             Namespaces = new NamespacesOperations(_inner.Namespaces);
         }
 

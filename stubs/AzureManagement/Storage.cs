@@ -4,9 +4,6 @@
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using Microsoft.Azure.Management.ResourceManager.Fluent;
-using Microsoft.Azure.Management.ResourceManager.Fluent.Authentication;
-using Microsoft.Azure.Management.ResourceManager.Fluent.Core;
 using Microsoft.Azure.Management.Storage.Fluent;
 using Microsoft.Azure.Management.Storage.Fluent.Models;
 using Microsoft.Azure.Management.Storage.Models;
@@ -37,7 +34,7 @@ namespace Microsoft.Azure.Management.Storage
     {
         public StorageManagementClient(TokenCloudCredentials credentials)
         {
-            var inner = new InnerClient(RestClient.Configure().WithEnvironment(AzureEnvironment.AzureGlobalCloud).WithCredentials(new AzureCredentials(credentials, credentials, null, AzureEnvironment.AzureGlobalCloud)).Build());
+            var inner = new InnerClient(GlobalCloud.CreateRestClient(credentials));
             inner.SubscriptionId = credentials.SubscriptionId;
             StorageAccounts = new StorageAccountsOperations(inner.StorageAccounts);
         }
