@@ -66,7 +66,7 @@ namespace Avalanche.SecretsManager.Core
             }
         }
 
-        private static X509Certificate2 FindCertificate(string thumbprint)
+        internal static X509Certificate2 FindCertificate(string thumbprint)
         {
             using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Microsoft.Azure.KeyVault;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
@@ -135,18 +134,14 @@ namespace Avalanche.SecretsManager.Core.Tests
 
         private static async Task<string> ReadSecretAsync(string secretName)
         {
-            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            var certificate = SecretsManagementClient.FindCertificate(Thumbprint);
+            var client = new KeyVaultClient(async (authority, resource, scope) =>
             {
-                store.Open(OpenFlags.ReadOnly);
-                var certificate = store.Certificates.Find(X509FindType.FindByThumbprint, Thumbprint, false)[0];
-                var client = new KeyVaultClient(async (authority, resource, scope) =>
-                {
-                    var result = await new AuthenticationContext(authority).AcquireTokenAsync(resource, new ClientAssertionCertificate(ApplicationId, certificate));
-                    return result.AccessToken;
-                });
-                var secret = await client.GetSecretAsync($"https://{Vault}.vault.azure.net/", secretName);
-                return secret.Value;
-            }
+                var result = await new AuthenticationContext(authority).AcquireTokenAsync(resource, new ClientAssertionCertificate(ApplicationId, certificate));
+                return result.AccessToken;
+            });
+            var secret = await client.GetSecretAsync($"https://{Vault}.vault.azure.net/", secretName);
+            return secret.Value;
         }
     }
 }
