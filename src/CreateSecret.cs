@@ -76,9 +76,10 @@ namespace Avalanche.SecretsManager.Core
             }
             catch (Exception e)
             {
-                // Every failure is reported as output rather than as an error record, so callers
-                // cannot tell failure from success by the error stream.
+                // Every failure is reported as output and as an error record, so callers can tell
+                // failure from success by the error stream.
                 this.WriteObject($"Failed to write secret {SecretName} to KeyVault {Vault}. Reason: {e.Message}");
+                this.WriteError(new ErrorRecord(e, "WriteSecretFailed", ErrorCategory.WriteError, SecretName));
             }
 
         }

@@ -25,7 +25,10 @@ namespace Avalanche.SecretsManager.Core
 
             return Task.Run(() =>
             {
-                return Convert.ToBase64String(encryptionKey.Key);
+                using (encryptionKey)
+                {
+                    return Convert.ToBase64String(encryptionKey.Key);
+                }
             });
         }
     }

@@ -60,9 +60,8 @@ namespace Avalanche.SecretsManager.Core
         {
             // Primary key is rotated when secondaryKey is "Primary", otherwise the secondary key.
             var parameters = new RegenerateAccessKeyParameters("Primary".EqualsIgnoreCase(_tags[TagKeys.secondaryKey]) ? KeyType.PrimaryKey : KeyType.SecondaryKey);
-            // Here the namespace comes from the namespace tag, while the hub name comes from
-            // resourceName, so both tags must be present.
-            var rules = await eventHubManagementClient.EventHubs.RegenerateKeysAsync(_tags[TagKeys.resourceGroup], _tags[TagKeys.namespaceKey].Split('/')[0],
+            // Namespace and hub name both come from resourceName, as when reading the keys.
+            var rules = await eventHubManagementClient.EventHubs.RegenerateKeysAsync(_tags[TagKeys.resourceGroup], _tags[TagKeys.resourceName].Split('/')[0],
                 _tags[TagKeys.resourceName].Split('/')[1], _tags[TagKeys.authorizationRule], parameters.KeyType, parameters.Key, _cancellationToken);
             return "Primary".EqualsIgnoreCase(_tags[TagKeys.secondaryKey]) ? rules.PrimaryConnectionString : rules.SecondaryConnectionString;
         }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Management.Automation;
+using System.Management.Automation.Runspaces;
 using System.Threading.Tasks;
 using Microsoft.Azure.KeyVault;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
@@ -94,10 +96,11 @@ namespace Avalanche.SecretsManager.Core.Tests
                 tags.Remove(missingTag);
             }
 
-            var output = Run(tags, "failing", thumbprint ?? Thumbprint);
+            var output = Run(tags, "failing", thumbprint ?? Thumbprint, out var errors);
 
             Assert.StartsWith($"Failed to write secret failing to KeyVault {Vault}. Reason: ", output);
             Assert.Contains(reason, output);
+            Assert.Contains(reason, Assert.Single(errors).Exception.Message);
         }
 
         private static Dictionary<string, string> Tags(string resourceType, string resourceName, string secondaryKey)
@@ -108,28 +111,37 @@ namespace Avalanche.SecretsManager.Core.Tests
                 [TagKeys.subscriptionId] = "00000000-0000-0000-0000-000000000000",
                 [TagKeys.resourceGroup] = "test-group",
                 [TagKeys.resourceName] = resourceName,
-                [TagKeys.namespaceKey] = resourceName.Split('/')[0],
                 [TagKeys.authorizationRule] = "testrule",
                 [TagKeys.secondaryKey] = secondaryKey
             };
         }
 
-        /// <summary>
-        /// Runs the cmdlet and returns its last output line.
-        /// </summary>
-        private static string Run(IDictionary<string, string> tags, string secretName, string thumbprint = null)
+        private static string Run(IDictionary<string, string> tags, string secretName)
         {
-            var cmdlet = new CreateSecret
+            var output = Run(tags, secretName, Thumbprint, out var errors);
+            Assert.Empty(errors);
+            return output;
+        }
+
+        /// <summary>
+        /// Runs the cmdlet in a runspace, as a script does, and returns its last output line and its error records.
+        /// </summary>
+        private static string Run(IDictionary<string, string> tags, string secretName, string thumbprint, out List<ErrorRecord> errors)
+        {
+            using (var powerShell = PowerShell.Create(InitialSessionState.Create()))
             {
-                Tags = tags,
-                AuthenticationToken = AuthToken,
-                KeyVaultAdApplicationId = ApplicationId,
-                Vault = Vault,
-                Thumbprint = thumbprint ?? Thumbprint,
-                SecretName = secretName,
-                Tenant = "test-tenant"
-            };
-            return cmdlet.Invoke<string>().Last();
+                var output = powerShell.AddCommand(new CmdletInfo("New-SonomaSecrets", typeof(CreateSecret)))
+                    .AddParameter("Tags", tags)
+                    .AddParameter("AuthenticationToken", AuthToken)
+                    .AddParameter("KeyVaultAdApplicationId", ApplicationId)
+                    .AddParameter("Vault", Vault)
+                    .AddParameter("Thumbprint", thumbprint)
+                    .AddParameter("SecretName", secretName)
+                    .AddParameter("Tenant", "test-tenant")
+                    .Invoke<string>();
+                errors = powerShell.Streams.Error.ToList();
+                return output.Last();
+            }
         }
 
         private static async Task<string> ReadSecretAsync(string secretName)
