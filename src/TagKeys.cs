@@ -9,11 +9,11 @@ namespace Avalanche.SecretsManager.Core
         public const string resourceGroup = "resourceGroup";
         public const string resourceName = "resourceName";
         public const string resourceType = "resourceType";
+        public const string currentKey = "currentKey";
         /// <summary>
         /// secondaryKey holds "Primary" (case-insensitive) or anything else, which selects which
         /// key the managers regenerate.
         /// </summary>
-        public const string currentKey = "currentKey";
         public const string secondaryKey = "secondaryKey";
         public const string namespaceKey = "namespace";
         public const string authorizationRule = "authorizationRule";
